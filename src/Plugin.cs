@@ -57,8 +57,7 @@ namespace EVBERO.CommissionEngine.Plugins.Calculator.ScheduledUpgradeSchemaHandl
             List<CommissionUpgradeHistoryData> lstCommissionData = await GetCommissionData(commissionCycleId, null, null, 0, 0, startDate, endDate, unitOfWork, validChannels);
             foreach (var commissionData in lstCommissionData)
             {
-                // A null from EvaluateRules, which happens when it catches an exception, makes
-                // AddRange throw, so one failing record ends the whole run.
+                // A record whose evaluation throws yields an empty list, so it does not end the run.
                 lstEvaluationResult = await EvaluateRules(commissionData, commissionCycleId, unitOfWork);
                 lstEvaluationResults.AddRange(lstEvaluationResult);
             }
@@ -327,8 +326,9 @@ namespace EVBERO.CommissionEngine.Plugins.Calculator.ScheduledUpgradeSchemaHandl
             }
             catch (Exception ex)
             {
-                // Any exception gives null instead of a list, and the exception is not logged.
-                return null;
+                // Any exception is logged and the record yields an empty list, so the run goes on.
+                await unitOfWork.Logs.LogToDb(unitOfWork.Logs.SourceName + " GetCommissionData-EvaluateRules", LogType.Error, $"Datum ID : {commissionElementData.ID}", ex.ToString());
+                return new List<EvaluationResult>();
             }
         }
 

@@ -93,6 +93,11 @@ namespace Tests
             plugin = Program.CreatePlugin(unitOfWork);
             AddBrokenElement(plugin, false);
             Assert.Equal(new[] { "1 Upgrade D1", "1 Paid D1" }, await Run(plugin, null));
+
+            // A rule without a condition throws in the plug-in itself: the record yields nothing and the run goes on.
+            plugin = Program.CreatePlugin(unitOfWork);
+            plugin.CommissionElements[1].RuleSet.Rules.Add(new Rule("NoCondition", null));
+            Assert.Empty(await Run(plugin, null));
         }
 
         private static void AddBrokenElement(Plugin plugin, bool isEssential)
