@@ -51,15 +51,13 @@ namespace EVBERO.CommissionEngine.Plugins.Calculator.ScheduledUpgradeSchemaHandl
             // Blocks on the start log so it is written before any query runs.
             unitOfWork.Logs.LogToDb(unitOfWork.Logs.SourceName + " ProcessCommission-Starting", LogType.DebugInfo, $"startdate:{startDate},endDate:{endDate}", "")
                                                                                 .Wait();
-            List<EvaluationResult> lstEvaluationResult = new List<EvaluationResult>();
             List<EvaluationResult> lstEvaluationResults = new List<EvaluationResult>();
 
             List<CommissionUpgradeHistoryData> lstCommissionData = await GetCommissionData(commissionCycleId, null, null, 0, 0, startDate, endDate, unitOfWork, validChannels);
             foreach (var commissionData in lstCommissionData)
             {
                 // A record whose evaluation throws yields an empty list, so it does not end the run.
-                lstEvaluationResult = await EvaluateRules(commissionData, commissionCycleId, unitOfWork);
-                lstEvaluationResults.AddRange(lstEvaluationResult);
+                lstEvaluationResults.AddRange(await EvaluateRules(commissionData, commissionCycleId, unitOfWork));
             }
             await unitOfWork.Logs.LogToDb(unitOfWork.Logs.SourceName + " ProcessCommission-End", LogType.DebugInfo, $"NumberOfEvaluationResults:{lstEvaluationResults.Count}", "");
             return lstEvaluationResults;
@@ -79,7 +77,6 @@ namespace EVBERO.CommissionEngine.Plugins.Calculator.ScheduledUpgradeSchemaHandl
                                                                                   IUnitOfWork unitOfWork,
                                                                                   List<RequesterDto> validChannels)
         {
-            DateTime currentDateTime = DateTime.Now;
             List<CommissionUpgradeHistoryData> lstCommissionUpgradeHistoryData = new List<CommissionUpgradeHistoryData>();
             string query = string.Empty;
             string queryAchievedEvents = string.Empty;
