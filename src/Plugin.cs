@@ -265,15 +265,15 @@ namespace EVBERO.CommissionEngine.Plugins.Calculator.ScheduledUpgradeSchemaHandl
                     commElement.CommissionElementData = commissionElementData;
 
                     // Create Evaluation Result
-                    EvaluationResult returnedEvaluationResutl;
+                    EvaluationResult returnedEvaluationResult;
 
                     // Process Rules
-                    Result result = commElement.EvaluateRules(commCycleTransactionID, unitOfWork, out returnedEvaluationResutl, false);
+                    Result result = commElement.EvaluateRules(commCycleTransactionID, unitOfWork, out returnedEvaluationResult, false);
 
                     // The rule conditions are joined only for logging; they do not affect the
                     // result.
-                    var data1 = commElement.RuleSet.Rules.Select(x => x.Condition.ToString()).ToList();
-                    string rulRes = String.Join(" , ", data1);
+                    var ruleConditions = commElement.RuleSet.Rules.Select(x => x.Condition.ToString()).ToList();
+                    string rulRes = String.Join(" , ", ruleConditions);
 
                     await unitOfWork.Logs.LogToDb(unitOfWork.Logs.SourceName + " GetCommissionData-EvaluateRules",
                             LogType.DebugInfo,
@@ -290,9 +290,9 @@ namespace EVBERO.CommissionEngine.Plugins.Calculator.ScheduledUpgradeSchemaHandl
 
                     // The dealer is set even on results that are not kept, and becomes an empty
                     // string when UpgradeBy is null.
-                    if (returnedEvaluationResutl != null)
+                    if (returnedEvaluationResult != null)
                     {
-                        returnedEvaluationResutl.Dealer = commissionElementData.UpgradeBy != null ? commissionElementData.UpgradeBy : string.Empty;
+                        returnedEvaluationResult.Dealer = commissionElementData.UpgradeBy != null ? commissionElementData.UpgradeBy : string.Empty;
                     }
 
                     // Stop evaluation if Datum Eligble = false;
@@ -305,8 +305,8 @@ namespace EVBERO.CommissionEngine.Plugins.Calculator.ScheduledUpgradeSchemaHandl
                         // The flag means at least one element succeeded and no essential element
                         // stopped with an error; it does not mean every essential element ran.
                         isAllEssentialElementsExecuted = true;
-                        evaluationResults.Add(returnedEvaluationResutl);
-                        returnedEvaluationResutl = null;
+                        evaluationResults.Add(returnedEvaluationResult);
+                        returnedEvaluationResult = null;
                         continue;
                     }
                 }
